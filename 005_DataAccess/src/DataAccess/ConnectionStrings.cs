@@ -1,0 +1,8 @@
+namespace FENLEVIA.DataAccess
+{
+    public class ConnectionStrings
+    {
+        public static string ConnectionString = "";
+        public static bool IsConnected = false;
+    }
+}
