@@ -663,7 +663,7 @@ namespace FENLEVIA.DataAccess
             {
                 StartConnectionContext();
 
-                string sql = "SELECT a.* FROM sys.sysobjects a INNER JOIN sys.schemas b ON a.UID = b.schema_id WHERE a.xtype = 'U' AND name NOT LIKE '%sysdiagrams%' AND a.sysstat & 0xf = 3 AND ID > 100 AND b.name = @schemaName";
+                string sql = "SELECT a.* FROM sys.sysobjects a INNER JOIN sys.schemas b ON a.UID = b.schema_id WHERE a.xtype = 'U' AND a.name NOT LIKE '%sysdiagrams%' AND a.sysstat & 0xf = 3 AND ID > 100 AND b.name = @schemaName";
 
                 MPSqlCommand command = new MPSqlCommand(sql);
                 command.Connection = Connection;
