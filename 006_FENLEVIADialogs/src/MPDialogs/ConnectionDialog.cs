@@ -15,9 +15,7 @@ namespace FENLEVIA.Dialogs
             Mouse.OverrideCursor = null;
 
             this._backBone.MakeTwoButton();
-            this._backBone._okButton.MouseDown += new MouseButtonEventHandler(this._finish_Click);
             this._backBone._okButton.ToolTip = "Finish";
-            this._backBone._deleteButton.MouseDown += new MouseButtonEventHandler(this._cancel_Click);
             this._backBone._deleteButton.ToolTip="Cancel";
 
             this._connectionScreen._dbLabel.Visibility = Visibility.Visible;

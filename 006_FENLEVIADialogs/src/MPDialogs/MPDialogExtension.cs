@@ -50,6 +50,7 @@ namespace FENLEVIA.Dialogs
             set
             {
                 this._cache = value;
+                this.Clear();
                 for (int i = 0; i < this._cache.Table.Columns.Count; i++)
                 {
                     this.Add(new CompactDisplayDetail(this._cache.Table.Columns[i].ColumnName, this._cache[i].ToString(), i));

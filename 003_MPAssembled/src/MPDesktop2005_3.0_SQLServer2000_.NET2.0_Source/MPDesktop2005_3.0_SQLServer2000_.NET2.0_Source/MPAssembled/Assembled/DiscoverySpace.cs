@@ -492,6 +492,7 @@ namespace FENLEVIA.Assembled
 					try
 					{
 						parentInfo = GetParentReferences(buttonCollection.ObjectId);
+						int realColumn = 0;
 
 						for (int i = 0; i < parentInfo.Rows.Count; i++)
 						{
@@ -509,6 +510,7 @@ namespace FENLEVIA.Assembled
 								}
 								if (!dt.HasRows)
 								{
+									realColumn++;
 									buttonCollection.ParentCount -= 1;
 									int columnCounter = buttonCollection.DataGrid.ColumnDefinitions.Count - 1;
 									buttonCollection.DataGrid.ColumnDefinitions.RemoveAt(columnCounter);
@@ -539,10 +541,10 @@ namespace FENLEVIA.Assembled
 							childButton.IsPrimary = DataButtonCollection.ButtonType.Parent;
 
 							buttonCollection.DataGrid.Children.Add(childButton);
-							Grid.SetColumn(childButton, i);
-							buttonCollection.DataGrid.ColumnDefinitions[i].Width = new GridLength(295, GridUnitType.Auto);
+							Grid.SetColumn(childButton, i - realColumn);
+							buttonCollection.DataGrid.ColumnDefinitions[i - realColumn].Width = new GridLength(295, GridUnitType.Auto);
 
-							childButton.Left = i;
+							childButton.Left = i - realColumn;
 							Grid.SetRow(childButton, 0);
 							Grid.SetColumnSpan(childButton, 1);
 							Grid.SetRowSpan(childButton, 1);
@@ -1930,7 +1932,7 @@ namespace FENLEVIA.Assembled
 										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
-											obInfo.IntegrityClause = clause;
+											obInfo.IntegrityClause += clause;
 											_tableCollection[j].SyncInformation = obInfo;
 											break;
 										}
@@ -2038,7 +2040,7 @@ namespace FENLEVIA.Assembled
 										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
-											obInfo.IntegrityClause = clause;
+											obInfo.IntegrityClause += clause;
 											_tableCollection[j].SyncInformation = obInfo;
 											
 											break;

@@ -241,6 +241,7 @@ namespace FENLEVIA.Assembled
                 this._primaryObjectId = obj.PrimaryObjectId;
                 this._tableCollection = obj._tableCollection;
                 this._detachedCollection = obj._detachedCollection;
+                this._isCompatible = obj._isCompatible;
                 obj = null;
             }
         }
