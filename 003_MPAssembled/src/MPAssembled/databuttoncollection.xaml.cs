@@ -638,7 +638,7 @@ namespace FENLEVIA.Assembled
 		{
 			foreach(UIElement child in _dataGrid.Children)
 			{
-				if (child.GetType() == typeof(DataButtonCollection))
+				if (child is DataButtonCollection)
 				{
                     var del = RemoveFromCollection;
                     if (del != null)

@@ -50,7 +50,8 @@ namespace MpMain
 			MPDialog dialog = new MPDialog();
 			dialog.Owner = this;
 			dialog.ShowDialog();
-			if (dialog.WasCancelled)
+			// ShortDisplay is set by Finish only: a wizard closed otherwise (Alt+F4) counts as cancelled
+			if (dialog.WasCancelled || dialog.ShortDisplay == null)
 			{
 				return;
 			}
@@ -114,7 +115,7 @@ namespace MpMain
 				cd.Title = "Not currently connected";
 				cd.SubTitleText = "Please log on to the relevant Sql Server instance.";
 				cd.ShowDialog();
-				if (cd.WasCancelled)
+				if (cd.WasCancelled || !ConnectionStrings.IsConnected)
 				{
 					return;
 				}

@@ -2017,6 +2017,18 @@ namespace FENLEVIA.Assembled
 										}
 									}
 								}
+								else
+								{
+									for (int j = 0; j < _tableCollection.Count; j++)
+									{
+										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										{
+											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
+											_tableCollection[j].OverRide = obInfo;
+											break;
+										}
+									}
+								}
 
 							}
 							else if (s != "")

@@ -34,7 +34,7 @@ namespace FENLEVIA.Assembled
             this.TextBrush = parent.TextBrush;
             this.UniqueIdentifier = parent.UniqueIdentifier;
             this.DisplayPreference = parent.DisplayPreference;
-            this.ToolTip = parent.ToolTip;
+            this.ToolTip = parent.ToolTip ?? parent.ConfigurationScreen.ToolTip;
             this.Level = parent.Level;
             this.ParentGuid = parent.ParentGuid;
             this.IsDetached = parent.IsDetached;
