@@ -201,7 +201,19 @@ namespace FENLEVIA.Dialogs
     public event DeactivateFinishHandler DeactivateFinish;
 
     private void GridViewColumnHeaderClickedHandler(object sender, RoutedEventArgs e)
-    { }
+    {
+      // sorts the view only: _displayInfo stays in ordinal order, which the selection relies on
+      GridViewColumnHeader header = e.OriginalSource as GridViewColumnHeader;
+      if (header == null || header.Column == null)
+        return;
+      string property = ((System.Windows.Data.Binding)header.Column.DisplayMemberBinding).Path.Path;
+      System.ComponentModel.ICollectionView view = System.Windows.Data.CollectionViewSource.GetDefaultView(_listView.ItemsSource);
+      System.ComponentModel.ListSortDirection direction = System.ComponentModel.ListSortDirection.Ascending;
+      if (view.SortDescriptions.Count > 0 && view.SortDescriptions[0].PropertyName == property && view.SortDescriptions[0].Direction == direction)
+        direction = System.ComponentModel.ListSortDirection.Descending;
+      view.SortDescriptions.Clear();
+      view.SortDescriptions.Add(new System.ComponentModel.SortDescription(property, direction));
+    }
 
     private void _tableListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
