@@ -294,7 +294,7 @@ namespace SqlServerStandIn
         private byte[] Execute(string tsql, Dictionary<string, object> parameters, bool inProc)
         {
             var w = new BinaryWriter(new MemoryStream());
-            if (_resetRequested) { w.Write((byte)0xE3); w.Write((ushort)3); w.Write((byte)18); w.Write((byte)0); w.Write((byte)0); }
+            if (_resetRequested) WriteEnvChange(w, 18, string.Empty, string.Empty); // RESETCONNECTION acknowledged
             byte done = inProc ? (byte)0xFF : (byte)0xFD;
             try
             {

@@ -8,8 +8,6 @@ namespace FENLEVIA.Dialogs
     /// </summary>
     public partial class ExpandedViewScreen : UserControl
     {
-        DataRow _cache;
-
         /// <summary>
         /// Sets the record whose columns are shown
         /// </summary>
@@ -17,11 +15,10 @@ namespace FENLEVIA.Dialogs
         {
             set
             {
-                _cache = value;
                 CompactDisplayInfo info = new CompactDisplayInfo();
-                if (_cache != null)
+                if (value != null)
                 {
-                    info.Cache = _cache;
+                    info.Cache = value;
                 }
                 _listView.ItemsSource = info;
             }
