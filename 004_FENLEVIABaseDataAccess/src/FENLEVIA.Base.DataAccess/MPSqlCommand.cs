@@ -129,7 +129,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteNonQuery();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -154,7 +154,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteNonQuery(callback, stateObject);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -179,7 +179,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteReader();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -204,7 +204,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteReader(behavior);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -229,7 +229,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteReader(callback, stateObject);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -254,7 +254,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteReader(callback, stateObject, behavior);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -279,7 +279,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteXmlReader();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -304,7 +304,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.BeginExecuteXmlReader(callback, stateObject);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -347,7 +347,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.ExecuteReader();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -372,7 +372,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.ExecuteReader(behavior);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -397,7 +397,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.EndExecuteNonQuery(asyncResult);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -406,7 +406,7 @@ namespace FENLEVIA.Base.DataAccess
             _command.Connection.Open();
           }
 
-          return _command.EndExecuteNonQuery(asyncResult);
+          throw;
         }
         catch
         {
@@ -422,7 +422,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.EndExecuteReader(asyncResult);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -431,7 +431,7 @@ namespace FENLEVIA.Base.DataAccess
             _command.Connection.Open();
           }
 
-          return _command.EndExecuteReader(asyncResult);
+          throw;
         }
         catch
         {
@@ -447,7 +447,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.EndExecuteXmlReader(asyncResult);
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -456,7 +456,7 @@ namespace FENLEVIA.Base.DataAccess
             _command.Connection.Open();
           }
 
-          return _command.EndExecuteXmlReader(asyncResult);
+          throw;
         }
         catch
         {
@@ -472,7 +472,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.ExecuteNonQuery();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -497,7 +497,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.ExecuteScalar();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {
@@ -522,7 +522,7 @@ namespace FENLEVIA.Base.DataAccess
       {
         return _command.ExecuteXmlReader();
       }
-      catch
+      catch (InvalidOperationException) when (_command.Connection.State == ConnectionState.Closed)
       {
         try
         {

@@ -489,7 +489,7 @@ namespace FENLEVIA.Dialogs
                     {
                         oDataTable = oSql.RetrieveUserTable(this._tableInfo[i].QualifiedName, this._tableInfo[i].TableName, 1);
 
-                        this._primaryConfigTwoScreen.Cache = oDataTable.Rows[0];
+                        this._primaryConfigTwoScreen.Cache = oDataTable.Rows.Count > 0 ? oDataTable.Rows[0] : oDataTable.NewRow();
 
                         this._backBone._deleteButton.IsActive = true;
                         if (this._primaryConfigTwoScreen._listView.SelectedItems.Count > 0)

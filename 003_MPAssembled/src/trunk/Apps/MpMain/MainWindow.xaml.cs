@@ -145,7 +145,14 @@ namespace MpMain
 			{
 				return;
 			}
-			File.WriteAllBytes(fileDialog.FileName, new DiscoverySpaceSerializer(_discovery).ToByteArray());
+			try
+			{
+				File.WriteAllBytes(fileDialog.FileName, new DiscoverySpaceSerializer(_discovery).ToByteArray());
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show("The file could not be written:\r" + ex.Message, "Save", MessageBoxButton.OK, MessageBoxImage.Hand);
+			}
 		}
 
 		private void _clearButton_MouseDown(object sender, MouseButtonEventArgs e)
