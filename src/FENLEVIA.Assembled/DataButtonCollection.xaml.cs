@@ -35,11 +35,11 @@ namespace FENLEVIA.Assembled
 		#endregion
 
         #region Workspace Declares
-		private ButtonType _isPrimary = ButtonType.Parent;
+		private ButtonType _buttonKind = ButtonType.Parent;
 		private List<UserControl> _functionCache = new List<UserControl>();
-		private Brush _basic = Brushes.DarkBlue;
-		private Brush _mouseOver = Brushes.Black;
-		private Brush _text = Brushes.White;
+		private Brush _basicBrush = Brushes.DarkBlue;
+		private Brush _mouseOverBrush = Brushes.Black;
+		private Brush _textBrush = Brushes.White;
 		private List<int> _displayPreference = new List<int>();
 		private CompactDisplayInfo _compact = new CompactDisplayInfo();
         
@@ -358,28 +358,28 @@ namespace FENLEVIA.Assembled
 
 		internal Brush BasicBrush
 		{
-			get { return _basic; }
+			get { return _basicBrush; }
 			set
 			{
-				_basic = value;
+				_basicBrush = value;
 				SetButtonColor();
 			}
 		}
 		internal Brush MouseOverBrush
 		{
-			get { return _mouseOver; }
+			get { return _mouseOverBrush; }
 			set
 			{
-				_mouseOver = value;
+				_mouseOverBrush = value;
 				SetButtonColor();
 			}
 		}
 		internal Brush TextBrush
 		{
-			get { return _text; }
+			get { return _textBrush; }
 			set
 			{
-				_text = value;
+				_textBrush = value;
 				SetButtonColor();
 			}
 		}
@@ -537,12 +537,12 @@ namespace FENLEVIA.Assembled
 				_dataThread.Start();
 			}
 		}
-		internal ButtonType IsPrimary
+		internal ButtonType ButtonKind
 		{
-			get { return _isPrimary; }
+			get { return _buttonKind; }
 			set
 			{
-				_isPrimary = value;
+				_buttonKind = value;
 				SetButtons();
 			}
 		}
@@ -865,9 +865,9 @@ namespace FENLEVIA.Assembled
 		{
 			foreach (DataButtonCore core in _buttonCache)
 			{
-				core.BasicBrush = _basic;
-				core.MouseOverBrush = _mouseOver;
-				core.TextColour = _text;
+				core.BasicBrush = _basicBrush;
+				core.MouseOverBrush = _mouseOverBrush;
+				core.TextColour = _textBrush;
 			}
 		}
 		protected internal void Refresh()
@@ -943,7 +943,7 @@ namespace FENLEVIA.Assembled
 			}
 			_configureButton.IsActive = true;
 			_minimiseButton.IsActive = true;
-			if ((_isPrimary == ButtonType.Primary) && !_isDetached)
+			if ((_buttonKind == ButtonType.Primary) && !_isDetached)
 			{
 				_deleteButton.IsActive = false;
 			}
@@ -1045,7 +1045,7 @@ namespace FENLEVIA.Assembled
 				else
 				{
 					_configureButton.IsActive = false;
-					if (_isPrimary == ButtonType.Primary)
+					if (_buttonKind == ButtonType.Primary)
 					{
 						_searchButton.IsActive = true;
 					}
@@ -1086,10 +1086,10 @@ namespace FENLEVIA.Assembled
 		{
 			foreach (DataButtonCore core in _buttonCache)
 			{
-				core.IsPrimary = (_isPrimary == ButtonType.Primary);
-				core.BasicBrush = _basic;
-				core.MouseOverBrush = _mouseOver;
-				core.TextColour = _text;
+				core.IsPrimary = (_buttonKind == ButtonType.Primary);
+				core.BasicBrush = _basicBrush;
+				core.MouseOverBrush = _mouseOverBrush;
+				core.TextColour = _textBrush;
 				core.IsFirst = false;
 				core.IsLast = false;
 			}
@@ -1268,7 +1268,7 @@ namespace FENLEVIA.Assembled
 	                        core = _buttonCache[numberOfActiveButtons];
 	                        core.Visibility = Visibility.Visible;
 	                    }
-	                    core.IsPrimary = (_isPrimary == ButtonType.Primary);
+	                    core.IsPrimary = (_buttonKind == ButtonType.Primary);
 	                    core.Cache = row;
 	                    core.DisplayPreferences = _displayPreference;
 	                    numberOfActiveButtons++;

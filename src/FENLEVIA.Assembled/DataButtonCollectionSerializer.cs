@@ -24,31 +24,31 @@ namespace FENLEVIA.Assembled
         /// <summary>
         /// Constructor to be used when wanting to serialize the data
         /// </summary>
-        public DataButtonCollectionSerializer(DataButtonCollection parent):base()
+        public DataButtonCollectionSerializer(DataButtonCollection source):base()
         {
-            this.Width = parent.Width;
-            this.Height = parent.Height;
-            this.IsPrimary = parent.IsPrimary;
-            this.BasicBrush = parent.BasicBrush;
-            this.MouseOverBrush = parent.MouseOverBrush;
-            this.TextBrush = parent.TextBrush;
-            this.UniqueIdentifier = parent.UniqueIdentifier;
-            this.DisplayPreference = parent.DisplayPreference;
-            this.ToolTip = parent.ToolTip ?? parent.ConfigurationScreen.ToolTip;
-            this.Level = parent.Level;
-            this.ParentGuid = parent.ParentGuid;
-            this.IsDetached = parent.IsDetached;
-            this._dataCache = parent.DataCache.Clone();
+            this.Width = source.Width;
+            this.Height = source.Height;
+            this.ButtonKind = source.ButtonKind;
+            this.BasicBrush = source.BasicBrush;
+            this.MouseOverBrush = source.MouseOverBrush;
+            this.TextBrush = source.TextBrush;
+            this.UniqueIdentifier = source.UniqueIdentifier;
+            this.DisplayPreference = source.DisplayPreference;
+            this.ToolTip = source.ToolTip ?? source.ConfigurationScreen.ToolTip;
+            this.Level = source.Level;
+            this.ParentGuid = source.ParentGuid;
+            this.IsDetached = source.IsDetached;
+            this._dataCache = source.DataCache.Clone();
             this._activeRow = this._dataCache.NewRow();
 
-            if (parent.DataCache.Rows.Count > 0)
+            if (source.DataCache.Rows.Count > 0)
             {
                 this._isSet = true;
                 for (int i = 0; i < this._dataCache.Columns.Count; i++)
                 {
-                    if (parent._activeRow[i] != null)
+                    if (source._activeRow[i] != null)
                     {
-                        this._activeRow[i] = parent._activeRow[i];
+                        this._activeRow[i] = source._activeRow[i];
                     }
                 }
             }
@@ -63,15 +63,15 @@ namespace FENLEVIA.Assembled
                 this._dataCache.Rows.Add(this._activeRow);
                 this._dataCache.AcceptChanges();
             }
-            this.ParentCount = parent.ParentCount;
-            this.ChildCount = parent.ChildCount;
-            this.IsPlaced = parent.IsPlaced;
-            this._isOverride = parent.IsOverride;
+            this.ParentCount = source.ParentCount;
+            this.ChildCount = source.ChildCount;
+            this.IsPlaced = source.IsPlaced;
+            this._isOverride = source.IsOverride;
             this._isBigScreen = false;
-            this.Left = parent.Left;
-            this._overRide = parent.OverRide;
-            this._objectInfo = parent.SyncInformation;
-            this.CompactDisplay = parent.CompactDisplay;
+            this.Left = source.Left;
+            this._overRide = source.OverRide;
+            this._objectInfo = source.SyncInformation;
+            this.CompactDisplay = source.CompactDisplay;
             this._isPinned = true;
         }
         
@@ -82,22 +82,19 @@ namespace FENLEVIA.Assembled
 		{
 			base.Width = (Double)info.GetValue("Width",typeof(Double));
 			base.Height = (Double)info.GetValue("Height",typeof(Double));
-			this.IsPrimary = (DataButtonCollection.ButtonType)info.GetValue("IsPrimary",typeof(DataButtonCollection.ButtonType));
-            String basic = (String)info.GetValue("BasicBrush", typeof(String));
-            this.BasicBrush = SerializationHelper.StringToBrush(basic);
+			this.ButtonKind = (DataButtonCollection.ButtonType)info.GetValue("IsPrimary",typeof(DataButtonCollection.ButtonType));
+            this.BasicBrush = SerializationHelper.StringToBrush((String)info.GetValue("BasicBrush", typeof(String)));
 
-            String mouseOver = (String)info.GetValue("MouseOverBrush", typeof(String));
-            this.MouseOverBrush = SerializationHelper.StringToBrush(mouseOver);
+            this.MouseOverBrush = SerializationHelper.StringToBrush((String)info.GetValue("MouseOverBrush", typeof(String)));
 
-            String text = (String)info.GetValue("TextBrush", typeof(String));
-            this.TextBrush = SerializationHelper.StringToBrush(text);
+            this.TextBrush = SerializationHelper.StringToBrush((String)info.GetValue("TextBrush", typeof(String)));
 
-            this.UniqueIdentifier = new Guid((String)info.GetString("UniqueIdentifier"));
+            this.UniqueIdentifier = new Guid(info.GetString("UniqueIdentifier"));
             this.DisplayPreference = (List<int>)info.GetValue("DisplayPreference", typeof(List<int>));
             this.ToolTip = info.GetValue("ToolTip", typeof(Object));
 
             this.Level = (Int32)info.GetValue("Level", typeof(Int32));
-            this.ParentGuid = new Guid((String)info.GetString("ParentGuid"));
+            this.ParentGuid = new Guid(info.GetString("ParentGuid"));
             this.IsDetached = (Boolean)info.GetValue("IsDetached", typeof(Boolean));
             this.ParentCount = (Int32)info.GetValue("ParentCount", typeof(Int32));
             this.ChildCount = (Int32)info.GetValue("ChildCount", typeof(Int32));
@@ -115,12 +112,12 @@ namespace FENLEVIA.Assembled
 
             this._dataCache = (DataTable)info.GetValue("DataCache", typeof(DataTable));
             this._activeRow = this._dataCache.NewRow();
-            object[] temp = new object[this._dataCache.Columns.Count];
+            object[] rowValues = new object[this._dataCache.Columns.Count];
             for (int i = 0; i < this._activeRow.ItemArray.Length; i++)
             {
-                temp[i] = info.GetValue(i.ToString(), typeof(object));
+                rowValues[i] = info.GetValue(i.ToString(), typeof(object));
             }
-            this._activeRow.ItemArray = temp;
+            this._activeRow.ItemArray = rowValues;
             this._overRide = (ObjectInfo)info.GetValue("OverRide", typeof(ObjectInfo));
             this._objectInfo = (ObjectInfo)info.GetValue("SyncInformation", typeof(ObjectInfo));
             this._dataCache.Rows.Clear();
@@ -136,7 +133,7 @@ namespace FENLEVIA.Assembled
 		{
 			info.AddValue("Width", base.Width,base.Width.GetType());
 			info.AddValue("Height", base.Height,base.Height.GetType());
-            info.AddValue("IsPrimary", this.IsPrimary, this.IsPrimary.GetType());
+            info.AddValue("IsPrimary", this.ButtonKind, this.ButtonKind.GetType());
             info.AddValue("BasicBrush", this.BasicBrush.ToString(), typeof(String));
             info.AddValue("MouseOverBrush", this.MouseOverBrush.ToString(), typeof(String));
             info.AddValue("TextBrush", this.TextBrush.ToString(), typeof(String));

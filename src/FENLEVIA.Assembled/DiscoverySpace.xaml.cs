@@ -229,7 +229,7 @@ namespace FENLEVIA.Assembled
 			DataButtonCollection buttonCollection = new DataButtonCollection();
 			buttonCollection.Width = _objectWidth;
 			buttonCollection.Height = _objectHeight;
-			buttonCollection.IsPrimary = DataButtonCollection.ButtonType.Primary;
+			buttonCollection.ButtonKind = DataButtonCollection.ButtonType.Primary;
 			
 			buttonCollection.BasicBrush = _primaryBasic;
 			buttonCollection.MouseOverBrush = _primaryHighlight;
@@ -286,18 +286,18 @@ namespace FENLEVIA.Assembled
 			buttonCollection.IsPlaced = true;
 		}
 
-		private string GetTableName(int objectId, out int uid)
+		private string GetTableName(int objectId, out int schemaId)
 		{
 			string name;
 
 			DataFactory tableGetter = new DataFactory(ConnectionStrings.ConnectionString);
-			DataTable tableName = new DataTable();
+			DataTable tableData = new DataTable();
 			try
 			{
-				tableName = tableGetter.RetrieveTable(objectId);
+				tableData = tableGetter.RetrieveTable(objectId);
 
-				name = tableName.Rows[0]["name"].ToString();
-				uid = int.Parse(tableName.Rows[0]["uid"].ToString());
+				name = tableData.Rows[0]["name"].ToString();
+				schemaId = int.Parse(tableData.Rows[0]["uid"].ToString());
 
 				return name;
 			}
@@ -307,22 +307,19 @@ namespace FENLEVIA.Assembled
 			}
 			finally
 			{
-				tableName.Dispose();
+				tableData.Dispose();
 				tableGetter = null;
 			}
 		}
 
 		private string GetSchemaName(int schemaId)
 		{
-			string name;
-
-			DataTable schemaName = new DataTable();
+			DataTable schemaData = new DataTable();
 			DataFactory nameGetter = new DataFactory(ConnectionStrings.ConnectionString);
 			try
 			{
-				schemaName = nameGetter.RetrieveSchemaCollection(schemaId);
-				name = schemaName.Rows[0]["name"].ToString();
-				return name;
+				schemaData = nameGetter.RetrieveSchemaCollection(schemaId);
+				return schemaData.Rows[0]["name"].ToString();
 			}
 			catch (Exception exc)
 			{
@@ -330,7 +327,7 @@ namespace FENLEVIA.Assembled
 			}
 			finally
 			{
-				schemaName.Dispose();
+				schemaData.Dispose();
 				nameGetter = null;
 			}
 		}
@@ -340,8 +337,7 @@ namespace FENLEVIA.Assembled
 			DataFactory parentGetter = new DataFactory(ConnectionStrings.ConnectionString);
 			try
 			{
-				DataTable parents = parentGetter.RetrieveParentKeys(objectId);
-				return parents;
+				return parentGetter.RetrieveParentKeys(objectId);
 			}
 			catch (Exception exc)
 			{
@@ -355,13 +351,10 @@ namespace FENLEVIA.Assembled
 
 		private DataTable GetChildReferences(int objectId)
 		{
-			DataTable children;
-
 			DataFactory childGetter = new DataFactory(ConnectionStrings.ConnectionString);
 			try
 			{
-				children = childGetter.RetrieveChildKeys(objectId);
-				return children;
+				return childGetter.RetrieveChildKeys(objectId);
 			}
 			catch (Exception exc)
 			{
@@ -375,29 +368,20 @@ namespace FENLEVIA.Assembled
 
 		private int GetParentReferenceCount(int objectId)
 		{
-			int count;
-
 			DataFactory countGetter = new DataFactory(ConnectionStrings.ConnectionString);
-			count = countGetter.RetrieveParentKeyCount(objectId);
-			return count;
+			return countGetter.RetrieveParentKeyCount(objectId);
 		}
 
 		private int GetChildReferenceCount(int objectId)
 		{
-			int count;
-
 			DataFactory countGetter = new DataFactory(ConnectionStrings.ConnectionString);
-			count = countGetter.RetrieveChildKeyCount(objectId);
-			return count;
+			return countGetter.RetrieveChildKeyCount(objectId);
 		}
 
 		private string GetColumnName(int objectId, int sortOrder)
 		{
-			string name;
-
 			DataFactory columnGetter = new DataFactory(ConnectionStrings.ConnectionString);
-			name = columnGetter.RetrieveColumnName(objectId, sortOrder);
-			return name;
+			return columnGetter.RetrieveColumnName(objectId, sortOrder);
 		}
 
 		private void GetQuickRowIndicator()
@@ -492,25 +476,25 @@ namespace FENLEVIA.Assembled
 					try
 					{
 						parentInfo = GetParentReferences(buttonCollection.ObjectId);
-						int realColumn = 0;
+						int skippedColumns = 0;
 
 						for (int i = 0; i < parentInfo.Rows.Count; i++)
 						{
 							if(_excludeEmptyTables)
 							{
-								TableDetail dt = new TableDetail(null, null, 0, 0, 0);
+								TableDetail detail = new TableDetail(null, null, 0, 0, 0);
 								int pId = int.Parse(parentInfo.Rows[i]["rkeyid"].ToString());
 								for (int j = 0; j < _tableInfo.Count; j++)
 								{
 									if(_tableInfo[j].ObjectId == pId)
 									{
-										dt = _tableInfo[j];
+										detail = _tableInfo[j];
 										break;
 									}
 								}
-								if (!dt.HasRows)
+								if (!detail.HasRows)
 								{
-									realColumn++;
+									skippedColumns++;
 									buttonCollection.ParentCount -= 1;
 									int columnCounter = buttonCollection.DataGrid.ColumnDefinitions.Count - 1;
 									buttonCollection.DataGrid.ColumnDefinitions.RemoveAt(columnCounter);
@@ -538,13 +522,13 @@ namespace FENLEVIA.Assembled
 							childButton.MouseOverBrush = _parentHighlight;
 							childButton.TextBrush = _parentText;
 							childButton.DisplayPreference = new List<int>();
-							childButton.IsPrimary = DataButtonCollection.ButtonType.Parent;
+							childButton.ButtonKind = DataButtonCollection.ButtonType.Parent;
 
 							buttonCollection.DataGrid.Children.Add(childButton);
-							Grid.SetColumn(childButton, i - realColumn);
-							buttonCollection.DataGrid.ColumnDefinitions[i - realColumn].Width = new GridLength(295, GridUnitType.Auto);
+							Grid.SetColumn(childButton, i - skippedColumns);
+							buttonCollection.DataGrid.ColumnDefinitions[i - skippedColumns].Width = new GridLength(295, GridUnitType.Auto);
 
-							childButton.Left = i - realColumn;
+							childButton.Left = i - skippedColumns;
 							Grid.SetRow(childButton, 0);
 							Grid.SetColumnSpan(childButton, 1);
 							Grid.SetRowSpan(childButton, 1);
@@ -554,8 +538,8 @@ namespace FENLEVIA.Assembled
 							childButton.VerticalAlignment = System.Windows.VerticalAlignment.Top;
 							childButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
 
-							int childTableId = int.Parse(parentInfo.Rows[i]["rkeyid"].ToString());
-							childButton.SyncInformation = MakeObjectInfo(childTableId, String.Empty, String.Empty);
+							int parentTableId = int.Parse(parentInfo.Rows[i]["rkeyid"].ToString());
+							childButton.SyncInformation = MakeObjectInfo(parentTableId, String.Empty, String.Empty);
 										
 							_tableCollection.Add(childButton);
 							
@@ -583,25 +567,25 @@ namespace FENLEVIA.Assembled
 					try
 					{
 						childInfo = GetChildReferences(buttonCollection.ObjectId);
-						int realColumn = 0;
+						int skippedColumns = 0;
 
 						for (int i = 0; i < childInfo.Rows.Count; i++)
 						{
 							if (_excludeEmptyTables)
 							{
 								int tId = int.Parse(childInfo.Rows[i]["fkeyid"].ToString());
-								TableDetail dt = new TableDetail(null, null, 0, 0, 0);
+								TableDetail detail = new TableDetail(null, null, 0, 0, 0);
 								for (int j = 0; j < _tableInfo.Count; j++)
 								{
 									if (_tableInfo[j].ObjectId == tId)
 									{
-										dt = _tableInfo[j];
+										detail = _tableInfo[j];
 										break;
 									}
 								}
-								if (!dt.HasRows)
+								if (!detail.HasRows)
 								{
-									realColumn++;
+									skippedColumns++;
 									buttonCollection.ChildCount -= 1;
 									int columnCounter = buttonCollection.DataGrid.ColumnDefinitions.Count - 1;
 									buttonCollection.DataGrid.ColumnDefinitions.RemoveAt(columnCounter);
@@ -630,13 +614,13 @@ namespace FENLEVIA.Assembled
 							childButton.MouseOverBrush = _childHighlight;
 							childButton.TextBrush = _childText;
 							childButton.DisplayPreference = new List<int>();
-							childButton.IsPrimary = DataButtonCollection.ButtonType.Child;
+							childButton.ButtonKind = DataButtonCollection.ButtonType.Child;
 
 							buttonCollection.DataGrid.Children.Add(childButton);
-							Grid.SetColumn(childButton, buttonCollection.ParentCount + (i - realColumn));
-							buttonCollection.DataGrid.ColumnDefinitions[buttonCollection.ParentCount + (i - realColumn)].Width = new GridLength(295, GridUnitType.Auto);
+							Grid.SetColumn(childButton, buttonCollection.ParentCount + (i - skippedColumns));
+							buttonCollection.DataGrid.ColumnDefinitions[buttonCollection.ParentCount + (i - skippedColumns)].Width = new GridLength(295, GridUnitType.Auto);
 
-							childButton.Left = buttonCollection.ParentCount + (i - realColumn);
+							childButton.Left = buttonCollection.ParentCount + (i - skippedColumns);
 							Grid.SetRow(childButton, 0);
 							Grid.SetColumnSpan(childButton, 1);
 							Grid.SetRowSpan(childButton, 1);
@@ -699,11 +683,10 @@ namespace FENLEVIA.Assembled
 						
 						_tableCollection[j].DataGrid.UpdateLayout();
 						_tableCollection[j].DataGrid.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
-						Size desiredSize = _tableCollection[j].DataGrid.DesiredSize;
-						double dataGridWidth = desiredSize.Width;
+						double dataGridWidth = _tableCollection[j].DataGrid.DesiredSize.Width;
 
-						double width1 = 0;
-						double width2 = 0;
+						double firstChildHalfWidth = 0;
+						double lastChildHalfWidth = 0;
 						bool foundFirst = false;
 						bool foundSecond = false;
 
@@ -716,12 +699,11 @@ namespace FENLEVIA.Assembled
 								{
 									_tableCollection[k].DataGrid.UpdateLayout();
 									_tableCollection[k].DataGrid.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
-									Size desiredSize1 = _tableCollection[k].DataGrid.DesiredSize;
-									width1 = desiredSize1.Width / 2;
+									firstChildHalfWidth = _tableCollection[k].DataGrid.DesiredSize.Width / 2;
 								}
 								else
 								{
-									width1 = _tableCollection[k].Width / 2;
+									firstChildHalfWidth = _tableCollection[k].Width / 2;
 								}
 								foundFirst = true;
 							}
@@ -732,12 +714,11 @@ namespace FENLEVIA.Assembled
 								{
 									_tableCollection[k].DataGrid.UpdateLayout();
 									_tableCollection[k].DataGrid.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
-									Size desiredSize1 = _tableCollection[k].DataGrid.DesiredSize;
-									width2 = desiredSize1.Width / 2;
+									lastChildHalfWidth = _tableCollection[k].DataGrid.DesiredSize.Width / 2;
 								}
 								else
 								{
-									width2 = _tableCollection[k].Width / 2;
+									lastChildHalfWidth = _tableCollection[k].Width / 2;
 								}
 								foundSecond = true;
 							}
@@ -751,7 +732,7 @@ namespace FENLEVIA.Assembled
 							}
 						}
 
-						dataGridWidth -= (width1 == 5 ? 0 : width1) + (width2 == 5 ? 0 : width2) - _horizontalHeight;
+						dataGridWidth -= (firstChildHalfWidth == 5 ? 0 : firstChildHalfWidth) + (lastChildHalfWidth == 5 ? 0 : lastChildHalfWidth) - _horizontalHeight;
 
 						if (dataGridWidth < _objectWidth)
 						{
@@ -760,7 +741,7 @@ namespace FENLEVIA.Assembled
 						else
 						{
 							horizontal.Length = dataGridWidth;
-							horizontal.Margin = new Thickness(width1 - _horizontalHeight, 0, 0, 0);
+							horizontal.Margin = new Thickness(firstChildHalfWidth - _horizontalHeight, 0, 0, 0);
 							horizontal.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
 						}
 					}
@@ -843,14 +824,14 @@ namespace FENLEVIA.Assembled
 			}
 
 			_tableCollection.Remove(button);
-			if (button.IsPrimary != DataButtonCollection.ButtonType.Primary)
+			if (button.ButtonKind != DataButtonCollection.ButtonType.Primary)
 			{
 				try
 				{
-					int l = (int)button.Left;
+					int removedColumn = (int)button.Left;
 					DataButtonCollection parentButton = FindParentButton(button);
 					
-					if (button.IsPrimary == DataButtonCollection.ButtonType.Parent)
+					if (button.ButtonKind == DataButtonCollection.ButtonType.Parent)
 					{
 						parentButton.ParentCount -= 1;
 					}
@@ -866,7 +847,7 @@ namespace FENLEVIA.Assembled
 					}
 					
 					parentButton.DataGrid.Children.Remove(button);
-					parentButton.DataGrid.ColumnDefinitions.RemoveAt(l);
+					parentButton.DataGrid.ColumnDefinitions.RemoveAt(removedColumn);
 					
 					for (int i = 0; i < parentButton.ConnectorGrid.Children.Count; i++)
 					{
@@ -882,7 +863,7 @@ namespace FENLEVIA.Assembled
 					List<DataButtonCollection> children = FindChildren(parentButton);
 					for (int i = 0; i < children.Count; i++)
 					{
-						if (children[i].Left > l)
+						if (children[i].Left > removedColumn)
 						{
 							children[i].Left -= 1;
 							
@@ -1049,8 +1030,7 @@ namespace FENLEVIA.Assembled
 
 		private Grid MakeDataBearingGrid(int columnCount)
 		{
-			Grid dataBearingGrid = MakeGrid(columnCount, 295, 215 + 0.175);
-			return dataBearingGrid;
+			return MakeGrid(columnCount, 295, 215 + 0.175);
 		}
 
 		private void PrepareGrid(Grid grid)
@@ -1069,9 +1049,9 @@ namespace FENLEVIA.Assembled
 			_centrePoint = new Point(Math.Ceiling(grid.ColumnDefinitions.Count / 2.0), grid.RowDefinitions.Count - 1);
 		}
 
-		private void CalculateCentrePoint(int a, int b)
+		private void CalculateCentrePoint(int parentCount, int childCount)
 		{
-			_centrePoint = new Point(a, 0);
+			_centrePoint = new Point(parentCount, 0);
 		}
 
 		#endregion
@@ -1126,7 +1106,7 @@ namespace FENLEVIA.Assembled
 			_maxLevel = 0;
 			for (int i = 0; i < _tableCollection.Count; i++)
 			{
-				if (_tableCollection[i].IsPrimary == DataButtonCollection.ButtonType.Primary)
+				if (_tableCollection[i].ButtonKind == DataButtonCollection.ButtonType.Primary)
 				{
 					List<DataButtonCollection> children = FindChildren(_tableCollection[i]);
 					while (children.Count > 0)
@@ -1212,7 +1192,7 @@ namespace FENLEVIA.Assembled
 		
 				_tableCollection.Add(cache[i]);
 
-				if (cache[i].IsPrimary == DataButtonCollection.ButtonType.Primary)
+				if (cache[i].ButtonKind == DataButtonCollection.ButtonType.Primary)
 				{
 					_discoverySpace.Background = Brushes.Gainsboro;
 					
@@ -1710,29 +1690,29 @@ namespace FENLEVIA.Assembled
 
 			
 			DataButtonCollection newButtonCollection = new DataButtonCollection();
-			DataButtonCollection ws = (DataButtonCollection)((Canvas)((DetachButton)sender).Parent).Parent;
+			DataButtonCollection sourceCollection = (DataButtonCollection)((Canvas)((DetachButton)sender).Parent).Parent;
 			newButtonCollection.Width = _objectWidth;
 			newButtonCollection.Height = _objectHeight;
-			newButtonCollection.IsPrimary = ws.IsPrimary;
-			newButtonCollection.BasicBrush = ws.BasicBrush;
-			newButtonCollection.MouseOverBrush = ws.MouseOverBrush;
-			newButtonCollection.TextBrush = ws.TextBrush;
+			newButtonCollection.ButtonKind = sourceCollection.ButtonKind;
+			newButtonCollection.BasicBrush = sourceCollection.BasicBrush;
+			newButtonCollection.MouseOverBrush = sourceCollection.MouseOverBrush;
+			newButtonCollection.TextBrush = sourceCollection.TextBrush;
 			newButtonCollection.UniqueIdentifier = Guid.NewGuid();
-			newButtonCollection.DisplayPreference = ws.DisplayPreference;
-			newButtonCollection.ToolTip = ws.ToolTip;
-			newButtonCollection.Level = ws.Level;
-			newButtonCollection.ParentGuid = ws.ParentGuid;
+			newButtonCollection.DisplayPreference = sourceCollection.DisplayPreference;
+			newButtonCollection.ToolTip = sourceCollection.ToolTip;
+			newButtonCollection.Level = sourceCollection.Level;
+			newButtonCollection.ParentGuid = sourceCollection.ParentGuid;
 			newButtonCollection.IsDetached = true;
-			newButtonCollection.SyncInformation = ws.SyncInformation;
-			newButtonCollection.CurrentRecordStartPoint = ws.CurrentRecordStartPoint;
+			newButtonCollection.SyncInformation = sourceCollection.SyncInformation;
+			newButtonCollection.CurrentRecordStartPoint = sourceCollection.CurrentRecordStartPoint;
 			try
 			{
 				for (int i = 0; i < newButtonCollection._buttonCache.Count; i++)
 				{
-					newButtonCollection._buttonCache[i].ZOrder = ws._buttonCache[i].ZOrder;
-					newButtonCollection._buttonCache[i].IsFirst = ws._buttonCache[i].IsFirst;
-					newButtonCollection._buttonCache[i].IsLast = ws._buttonCache[i].IsLast;
-					newButtonCollection._buttonCache[i].Visibility = ws._buttonCache[i].Visibility;
+					newButtonCollection._buttonCache[i].ZOrder = sourceCollection._buttonCache[i].ZOrder;
+					newButtonCollection._buttonCache[i].IsFirst = sourceCollection._buttonCache[i].IsFirst;
+					newButtonCollection._buttonCache[i].IsLast = sourceCollection._buttonCache[i].IsLast;
+					newButtonCollection._buttonCache[i].Visibility = sourceCollection._buttonCache[i].Visibility;
 					newButtonCollection.SetZOrder(newButtonCollection._buttonCache[i]);
 				}
 			}
@@ -1759,7 +1739,7 @@ namespace FENLEVIA.Assembled
 
 			DataButtonCollection buttonCollection = (DataButtonCollection)sender;
 			
-			if (buttonCollection.IsPrimary == DataButtonCollection.ButtonType.Primary && !buttonCollection.IsDetached && !buttonCollection.IsOverride)
+			if (buttonCollection.ButtonKind == DataButtonCollection.ButtonType.Primary && !buttonCollection.IsDetached && !buttonCollection.IsOverride)
 			{
 				buttonCollection.Refresh();
 			}
@@ -1888,7 +1868,7 @@ namespace FENLEVIA.Assembled
 
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											obInfo.IntegrityClause = clause;
@@ -1901,7 +1881,7 @@ namespace FENLEVIA.Assembled
 								{
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											_tableCollection[j].OverRide = obInfo;
@@ -1929,7 +1909,7 @@ namespace FENLEVIA.Assembled
 
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											obInfo.IntegrityClause += clause;
@@ -1943,7 +1923,7 @@ namespace FENLEVIA.Assembled
 								{
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Parent && _tableCollection[j].ObjectId == rKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											_tableCollection[j].OverRide = obInfo;
@@ -2007,7 +1987,7 @@ namespace FENLEVIA.Assembled
 
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											obInfo.IntegrityClause = clause;
@@ -2021,7 +2001,7 @@ namespace FENLEVIA.Assembled
 								{
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											_tableCollection[j].OverRide = obInfo;
@@ -2049,7 +2029,7 @@ namespace FENLEVIA.Assembled
 
 									for (int j = 0; j < _tableCollection.Count; j++)
 									{
-										if (_tableCollection[j].IsPrimary == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
+										if (_tableCollection[j].ButtonKind == DataButtonCollection.ButtonType.Child && _tableCollection[j].ObjectId == fKeyId && _tableCollection[j].ParentGuid == sender.UniqueIdentifier)
 										{
 											ObjectInfo obInfo = _tableCollection[j].SyncInformation;
 											obInfo.IntegrityClause += clause;

@@ -57,20 +57,20 @@ namespace FENLEVIA.Assembled
         /// <summary>
         /// Constructor to be used when wanting to serialize the data
         /// </summary>
-        public DiscoverySpaceSerializer(DiscoverySpace parent)
+        public DiscoverySpaceSerializer(DiscoverySpace source)
         {
-            ParentBasic = parent.ParentBasic;
-            ParentHighlight = parent.ParentHighlight;
-            ParentText = parent.ParentText;
-            ChildBasic = parent.ChildBasic;
-            ChildHighlight = parent.ChildHighlight;
-            ChildText = parent.ChildText;
-            PrimaryBasic = parent.PrimaryBasic;
-            PrimaryHighlight = parent.PrimaryHighlight;
-            PrimaryText = parent.PrimaryText;
-            this._primaryObjectId = parent.PrimaryObjectId;
-            this._tableCollection = parent._tableCollection;
-            this._detachedCollection = parent._detachedCollection;
+            ParentBasic = source.ParentBasic;
+            ParentHighlight = source.ParentHighlight;
+            ParentText = source.ParentText;
+            ChildBasic = source.ChildBasic;
+            ChildHighlight = source.ChildHighlight;
+            ChildText = source.ChildText;
+            PrimaryBasic = source.PrimaryBasic;
+            PrimaryHighlight = source.PrimaryHighlight;
+            PrimaryText = source.PrimaryText;
+            this._primaryObjectId = source.PrimaryObjectId;
+            this._tableCollection = source._tableCollection;
+            this._detachedCollection = source._detachedCollection;
         }
 
         /// <summary>
@@ -78,49 +78,38 @@ namespace FENLEVIA.Assembled
         /// </summary>
         protected DiscoverySpaceSerializer(SerializationInfo info, StreamingContext context)
         {
-            String parentBasic = (String)info.GetValue("ParentBasic", typeof(String));
-            ParentBasic = SerializationHelper.StringToBrush(parentBasic);
+            ParentBasic = SerializationHelper.StringToBrush((String)info.GetValue("ParentBasic", typeof(String)));
 
-            String parentHighlight = (String)info.GetValue("ParentHighlight", typeof(String));
-            ParentHighlight = SerializationHelper.StringToBrush(parentHighlight);
+            ParentHighlight = SerializationHelper.StringToBrush((String)info.GetValue("ParentHighlight", typeof(String)));
 
-            String parentText = (String)info.GetValue("ParentText", typeof(String));
-            ParentText = SerializationHelper.StringToBrush(parentText);
+            ParentText = SerializationHelper.StringToBrush((String)info.GetValue("ParentText", typeof(String)));
 
-            String childBasic = (String)info.GetValue("ChildBasic", typeof(String));
-            ChildBasic = SerializationHelper.StringToBrush(childBasic);
+            ChildBasic = SerializationHelper.StringToBrush((String)info.GetValue("ChildBasic", typeof(String)));
 
-            String childHighlight = (String)info.GetValue("ChildHighlight", typeof(String));
-            ChildHighlight = SerializationHelper.StringToBrush(childHighlight);
+            ChildHighlight = SerializationHelper.StringToBrush((String)info.GetValue("ChildHighlight", typeof(String)));
 
-            String childText = (String)info.GetValue("ChildText", typeof(String));
-            ChildText = SerializationHelper.StringToBrush(childText);
+            ChildText = SerializationHelper.StringToBrush((String)info.GetValue("ChildText", typeof(String)));
 
-            String primaryBasic = (String)info.GetValue("PrimaryBasic", typeof(String));
-            PrimaryBasic = SerializationHelper.StringToBrush(primaryBasic);
+            PrimaryBasic = SerializationHelper.StringToBrush((String)info.GetValue("PrimaryBasic", typeof(String)));
 
-            String primaryHighlight = (String)info.GetValue("PrimaryHighlight", typeof(String));
-            PrimaryHighlight = SerializationHelper.StringToBrush(primaryHighlight);
+            PrimaryHighlight = SerializationHelper.StringToBrush((String)info.GetValue("PrimaryHighlight", typeof(String)));
 
-            String primaryText = (String)info.GetValue("PrimaryText", typeof(String));
-            PrimaryText = SerializationHelper.StringToBrush(primaryText);
+            PrimaryText = SerializationHelper.StringToBrush((String)info.GetValue("PrimaryText", typeof(String)));
 
             this._primaryObjectId = (Int32)info.GetValue("PrimaryObjectId", typeof(Int32));
             
-            Int32 st2array = (Int32)info.GetValue("ButtonCount", typeof(Int32));
+            Int32 buttonCount = (Int32)info.GetValue("ButtonCount", typeof(Int32));
 
-            Int32 ds = (Int32)info.GetValue("DetachedCount", typeof(Int32));
+            Int32 detachedCount = (Int32)info.GetValue("DetachedCount", typeof(Int32));
             
-            for (Int32 i = 0; i < st2array; i++)
+            for (Int32 i = 0; i < buttonCount; i++)
             {
-                DataButtonCollectionSerializer obj = (DataButtonCollectionSerializer)info.GetValue("Button" + i.ToString(), typeof(DataButtonCollectionSerializer));
-                this._tableCollection.Add(obj);
+                this._tableCollection.Add((DataButtonCollectionSerializer)info.GetValue("Button" + i.ToString(), typeof(DataButtonCollectionSerializer)));
             }
 
-            for (Int32 i = 0; i < ds; i++)
+            for (Int32 i = 0; i < detachedCount; i++)
             {
-                DataButtonCollectionSerializer obj = (DataButtonCollectionSerializer)info.GetValue("Detached" + i.ToString(), typeof(DataButtonCollectionSerializer));
-                this._detachedCollection.Add(obj);
+                this._detachedCollection.Add((DataButtonCollectionSerializer)info.GetValue("Detached" + i.ToString(), typeof(DataButtonCollectionSerializer)));
             }
 
             // Get the version of this serialized object
@@ -164,17 +153,14 @@ namespace FENLEVIA.Assembled
             info.AddValue("ButtonCount", this._tableCollection.Count, typeof(Int32));
             info.AddValue("DetachedCount", this._detachedCollection.Count, typeof(Int32));
 
-            DataButtonCollectionSerializer temp;
             for (int i = 0; i < this._tableCollection.Count; i++)
             {
-                temp = new DataButtonCollectionSerializer(this._tableCollection[i]);
-                info.AddValue("Button" + i.ToString(), temp, typeof(DataButtonCollectionSerializer));
+                info.AddValue("Button" + i.ToString(), new DataButtonCollectionSerializer(this._tableCollection[i]), typeof(DataButtonCollectionSerializer));
             }
 
             for (int k = 0; k < this._detachedCollection.Count; k++)
             {
-                temp = new DataButtonCollectionSerializer(this._detachedCollection[k]);
-                info.AddValue("Detached" + k.ToString(), temp, typeof(DataButtonCollectionSerializer));
+                info.AddValue("Detached" + k.ToString(), new DataButtonCollectionSerializer(this._detachedCollection[k]), typeof(DataButtonCollectionSerializer));
             }
 
             // To be deserialized in the constructor we provide
@@ -187,8 +173,7 @@ namespace FENLEVIA.Assembled
         /// </summary>
         public Byte[] ToByteArray()
 		{
-			MemoryStream memoryStream = ToSerializedBinary();
-			return memoryStream.ToArray();
+			return ToSerializedBinary().ToArray();
 		}
 
         
@@ -211,10 +196,9 @@ namespace FENLEVIA.Assembled
         /// <summary>
         /// Method to populate this instance with the un-serialized data
         /// </summary>
-        public void FromByteArray(Byte[] b)
+        public void FromByteArray(Byte[] data)
 		{
-			MemoryStream ms = new MemoryStream(b);
-			FromSerializedBinary(ms);
+			FromSerializedBinary(new MemoryStream(data));
 		}
         
         /// <summary>
@@ -226,23 +210,23 @@ namespace FENLEVIA.Assembled
             lock (this)
             {
                 BinaryFormatter bFormatter = new BinaryFormatter();
-                DiscoverySpaceSerializer obj = new DiscoverySpaceSerializer();
-                obj = (DiscoverySpaceSerializer)bFormatter.Deserialize(memoryStream);
+                DiscoverySpaceSerializer loaded = new DiscoverySpaceSerializer();
+                loaded = (DiscoverySpaceSerializer)bFormatter.Deserialize(memoryStream);
 
-                ParentBasic = obj.ParentBasic;
-                ParentHighlight = obj.ParentHighlight;
-                ParentText = obj.ParentText;
-                ChildBasic = obj.ChildBasic;
-                ChildHighlight = obj.ChildHighlight;
-                ChildText = obj.ChildText;
-                PrimaryBasic = obj.PrimaryBasic;
-                PrimaryHighlight = obj.PrimaryHighlight;
-                PrimaryText = obj.PrimaryText;
-                this._primaryObjectId = obj.PrimaryObjectId;
-                this._tableCollection = obj._tableCollection;
-                this._detachedCollection = obj._detachedCollection;
-                this._isCompatible = obj._isCompatible;
-                obj = null;
+                ParentBasic = loaded.ParentBasic;
+                ParentHighlight = loaded.ParentHighlight;
+                ParentText = loaded.ParentText;
+                ChildBasic = loaded.ChildBasic;
+                ChildHighlight = loaded.ChildHighlight;
+                ChildText = loaded.ChildText;
+                PrimaryBasic = loaded.PrimaryBasic;
+                PrimaryHighlight = loaded.PrimaryHighlight;
+                PrimaryText = loaded.PrimaryText;
+                this._primaryObjectId = loaded.PrimaryObjectId;
+                this._tableCollection = loaded._tableCollection;
+                this._detachedCollection = loaded._detachedCollection;
+                this._isCompatible = loaded._isCompatible;
+                loaded = null;
             }
         }
         #endregion
