@@ -196,9 +196,9 @@ namespace FENLEVIA.Dialogs
             }
         }
 
-        private void _search_EnableOk(bool b)
+        private void _search_EnableOk(bool enabled)
         {
-            _okButton.IsActive = b;
+            _okButton.IsActive = enabled;
         }
 
     }

@@ -90,13 +90,13 @@ namespace FENLEVIA.Dialogs
                 switch (_nav)
                 {
                     case WizardNavigation.ConnectToDatabase:
-                        this.ScreenOne();
+                        this.ShowConnectionScreen();
                         break;
                     case WizardNavigation.SelectStartingPoint:
-                        this.ScreenTwo();
+                        this.ShowStartPointSelectionScreen();
                         break;
                     case WizardNavigation.ConfigureStartPoint2:
-                        this.ScreenFive();
+                        this.ShowStartPointConfigurationScreen();
                         break;
                 }
             }
@@ -389,7 +389,7 @@ namespace FENLEVIA.Dialogs
             return result;
         }
 
-        void ScreenOne()
+        void ShowConnectionScreen()
         {
             Mouse.OverrideCursor = Cursors.AppStarting;
             if (this._connectionScreen == null)
@@ -407,7 +407,7 @@ namespace FENLEVIA.Dialogs
             Mouse.OverrideCursor = null;
         }
 
-        void ScreenTwo()
+        void ShowStartPointSelectionScreen()
         {
             System.Windows.Input.Mouse.OverrideCursor = Cursors.AppStarting;
             try
@@ -455,7 +455,7 @@ namespace FENLEVIA.Dialogs
             System.Windows.Input.Mouse.OverrideCursor = null;
         }
 
-        void ScreenFive()
+        void ShowStartPointConfigurationScreen()
         {
             Mouse.OverrideCursor = Cursors.AppStarting;
             //make a run to grab the proper starting point we need

@@ -17,11 +17,11 @@ namespace FENLEVIA.Dialogs
             try
             {
                 int count = info.GetInt32("count");
-                CompactDisplayDetail oTemp;
+                CompactDisplayDetail detail;
                 for (int i = 0; i < count; i++)
                 {
-                    oTemp = info.GetValue(i.ToString(), typeof(CompactDisplayDetail)) as CompactDisplayDetail;
-                    this.Add(oTemp);
+                    detail = info.GetValue(i.ToString(), typeof(CompactDisplayDetail)) as CompactDisplayDetail;
+                    this.Add(detail);
                 }
             }
             catch (Exception ex)
@@ -33,11 +33,11 @@ namespace FENLEVIA.Dialogs
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             info.AddValue("count", this.Count);
-            CompactDisplayDetail oTemp;
+            CompactDisplayDetail detail;
             for (int i = 0; i < this.Count; i++)
             {
-                oTemp = this[i];
-                info.AddValue(i.ToString(), oTemp, typeof(CompactDisplayDetail));
+                detail = this[i];
+                info.AddValue(i.ToString(), detail, typeof(CompactDisplayDetail));
             }
         }
 
@@ -77,10 +77,10 @@ namespace FENLEVIA.Dialogs
 
         public CompactDisplayDetail(SerializationInfo info, StreamingContext context)
         {
-            this._columnName = (string)info.GetString("ColumnName");
-            this._columnValue = (string)info.GetString("ColumnValue");
-            this._ordinal = (int)info.GetInt32("Ordinal");
-            this._isSelected = (bool)info.GetBoolean("IsSelected");
+            this._columnName = info.GetString("ColumnName");
+            this._columnValue = info.GetString("ColumnValue");
+            this._ordinal = info.GetInt32("Ordinal");
+            this._isSelected = info.GetBoolean("IsSelected");
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)

@@ -16,7 +16,7 @@ namespace FENLEVIA.Dialogs
         string _qualifiedName = string.Empty;
         string _integrityClause = string.Empty;
 
-        public delegate void EnableOkHandler(bool b);
+        public delegate void EnableOkHandler(bool enabled);
         /// <summary>
         /// Raised to enable or disable the Ok button of the screen's frame
         /// </summary>
@@ -118,12 +118,12 @@ namespace FENLEVIA.Dialogs
         /// <summary>
         /// Enables or disables the Ok button of the screen's frame
         /// </summary>
-        /// <param name="b"></param>
-        public void SetOkButton(bool b)
+        /// <param name="enabled"></param>
+        public void SetOkButton(bool enabled)
         {
             if (EnableOk != null)
             {
-                EnableOk(b);
+                EnableOk(enabled);
             }
         }
 
