@@ -179,7 +179,6 @@ namespace FENLEVIA.DataAccess
             {
                 StartConnectionContext();
 
-                string name;
                 string sql = "SELECT * FROM sys.syscolumns WHERE id = ";
                 sql += objectId.ToString();
                 sql += " AND colid = ";
@@ -188,8 +187,7 @@ namespace FENLEVIA.DataAccess
                 MPSqlCommand command = new MPSqlCommand(sql);
                 command.Connection = Connection;
                 command.CommandType = CommandType.Text;
-                name = (command.ExecuteScalar()).ToString();
-                return name;
+                return command.ExecuteScalar().ToString();
             }
             catch
             {
