@@ -137,7 +137,7 @@ namespace FENLEVIA.Base.DataAccess
     {
       SqlParameter paramObj = new SqlParameter(paramName, paramType, paramSize);
       
-      if (paramValue == string.Empty)
+      if (string.IsNullOrEmpty(paramValue))
       {
         paramObj.Value = DBNull.Value;
       }

@@ -171,9 +171,9 @@ namespace FENLEVIA.Base.DataAccess
             if (_sqlConnection.State != ConnectionState.Closed)
             {
               _sqlConnection.Close();
-              _sqlConnection.Dispose();
-              _sqlConnection = null;
             }
+            _sqlConnection.Dispose();
+            _sqlConnection = null;
           }
         }
       }

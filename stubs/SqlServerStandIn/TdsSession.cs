@@ -238,6 +238,8 @@ namespace SqlServerStandIn
                 while (pos < message.Length && message[pos] != 0xFF && message[pos] != 0x80)
                 {
                     string name = Encoding.Unicode.GetString(message, pos + 1, message[pos] * 2);
+                    if ((message[pos + 1 + message[pos] * 2] & 0x02) != 0) // fDefaultValue: sp_executesql's parameters have none
+                        throw new InvalidOperationException("The parameterized query expects the parameter '" + name + "', which was not supplied.");
                     pos += 1 + message[pos] * 2 + 1; // name, status flags
                     byte type = message[pos++];
                     if (type != 0xE7 && type != 0xEF)

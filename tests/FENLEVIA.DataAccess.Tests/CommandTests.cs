@@ -1,4 +1,5 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
 using FENLEVIA.Base.DataAccess;
 using Xunit;
@@ -7,7 +8,7 @@ namespace FENLEVIA.DataAccess.Tests
 {
     /// <summary>
     /// MPSqlCommand: a command on a closed connection opens it and runs; one that fails on an open connection
-    /// runs once and gives the server's error
+    /// runs once and gives the server's error; a string parameter with no value goes as a database null
     /// </summary>
     [Collection("StandIn")]
     public class CommandTests
@@ -53,6 +54,37 @@ namespace FENLEVIA.DataAccess.Tests
                 IAsyncResult result = command.BeginExecuteNonQuery();
 
                 Assert.Contains("no such table: Missing", Assert.Throws<SqlException>(() => command.EndExecuteNonQuery(result)).Message);
+            }
+        }
+
+        [Fact]
+        public void AStringParameterWithNoValueIsSentAsNull()
+        {
+            using (SqlConnection connection = new SqlConnection(_connectionString))
+            {
+                MPSqlCommand command = new MPSqlCommand("SELECT @value", connection);
+                command.Parameters.Add(ParameterProcess.StringParameter(null));
+
+                Assert.Equal(DBNull.Value, command.ExecuteScalar());
+            }
+        }
+
+        #endregion
+
+        #region Helpers
+
+        /// <summary>
+        /// A data-layer class, for AbstractProcess's parameter helper
+        /// </summary>
+        private class ParameterProcess : AbstractProcess
+        {
+            public ParameterProcess() : base(string.Empty)
+            {
+            }
+
+            public static SqlParameter StringParameter(string value)
+            {
+                return CreateSqlParameter("@value", SqlDbType.NVarChar, 50, value);
             }
         }
 
