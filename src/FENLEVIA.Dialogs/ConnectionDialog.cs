@@ -27,10 +27,7 @@ namespace FENLEVIA.Dialogs
 
         void ConnectionDialog_Loaded(object sender, RoutedEventArgs e)
         {
-            do
-            {
-                this.Activate();
-            } while (this.IsActive == false);
+            this.Activate();
         }
 
         protected override void _finish_Click(object sender, MouseButtonEventArgs e)
@@ -47,11 +44,11 @@ namespace FENLEVIA.Dialogs
             this._backBone._okButton.Cursor = Cursors.Arrow;
             if (this._connectionScreen._authenticationComboBox.Text == "Windows Authentication")
             {
-                this._connectionScreen._connectionString = string.Format(this._connectionScreen._connectionStringIntegrated, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text);
+                this._connectionScreen._connectionString = ServerConnectionScreen.FormatConnectionString(this._connectionScreen._connectionStringIntegrated, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text);
             }
             else
             {
-                this._connectionScreen._connectionString = string.Format(this._connectionScreen._connectionStringSql, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text, this._connectionScreen._userNameTextBox.Text, this._connectionScreen._passwordTextBox.Password);
+                this._connectionScreen._connectionString = ServerConnectionScreen.FormatConnectionString(this._connectionScreen._connectionStringSql, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text, this._connectionScreen._userNameTextBox.Text, this._connectionScreen._passwordTextBox.Password);
             }
             this._connectionStringWorks = this.TestConnection(true);
             if (this._connectionStringWorks)
@@ -85,11 +82,11 @@ namespace FENLEVIA.Dialogs
             {
                 if (_connectionScreen._authenticationComboBox.Text == "Windows Authentication")
                 {
-                    this._connectionScreen._connectionString = string.Format(this._connectionScreen._connectionStringIntegrated, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text);
+                    this._connectionScreen._connectionString = ServerConnectionScreen.FormatConnectionString(this._connectionScreen._connectionStringIntegrated, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text);
                 }
                 else
                 {
-                    this._connectionScreen._connectionString = string.Format(this._connectionScreen._connectionStringSql, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text, this._connectionScreen._userNameTextBox.Text, this._connectionScreen._passwordTextBox.Password);
+                    this._connectionScreen._connectionString = ServerConnectionScreen.FormatConnectionString(this._connectionScreen._connectionStringSql, this._connectionScreen._serverComboBox.Text, this._connectionScreen._dbName.Text, this._connectionScreen._userNameTextBox.Text, this._connectionScreen._passwordTextBox.Password);
                 }
             }
             catch

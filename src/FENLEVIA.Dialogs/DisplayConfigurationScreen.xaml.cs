@@ -105,7 +105,7 @@ namespace FENLEVIA.Dialogs
         }
 
         /// <summary>
-        /// Method that removes the others buttons and only leaves the OK button
+        /// Method that removes the others buttons and only leaves the delete button, which its caller shows as OK
         /// </summary>
         public void MakeOneButton()
         {

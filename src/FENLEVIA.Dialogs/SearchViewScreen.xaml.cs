@@ -2,6 +2,7 @@ namespace FENLEVIA.Dialogs
 {
     using System.Data;
     using System.Text;
+    using System.Text.RegularExpressions;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
@@ -147,7 +148,7 @@ namespace FENLEVIA.Dialogs
             string whereClause = WhereClause;
             if (!string.IsNullOrEmpty(_integrityClause))
             {
-                whereClause = whereClause.Replace("WHERE", "AND");
+                whereClause = new Regex("WHERE").Replace(whereClause, "AND", 1);
             }
             string message;
             DataFactory oSql = new DataFactory(ConnectionStrings.ConnectionString);

@@ -1,5 +1,7 @@
 #region Using Directives
 
+using System.Data.Common;
+using System.Text;
 using System.Windows.Controls;
 
 #endregion
@@ -42,11 +44,11 @@ namespace FENLEVIA.Dialogs
             {
                 if (this._authenticationComboBox.Text == "Windows Authentication")
                 {
-                    this._connectionString = string.Format(this._connectionStringIntegrated, this._serverComboBox.Text, this._dbName.Text);
+                    this._connectionString = FormatConnectionString(this._connectionStringIntegrated, this._serverComboBox.Text, this._dbName.Text);
                 }
                 else
                 {
-                    this._connectionString = string.Format(this._connectionStringSql, this._serverComboBox.Text, this._dbName.Text, this._userNameTextBox.Text, this._passwordTextBox.Password);
+                    this._connectionString = FormatConnectionString(this._connectionStringSql, this._serverComboBox.Text, this._dbName.Text, this._userNameTextBox.Text, this._passwordTextBox.Password);
                 }
                 return this._connectionString;
             }
@@ -70,6 +72,26 @@ namespace FENLEVIA.Dialogs
         public ServerConnectionScreen()
         {
             InitializeComponent();
+        }
+
+        #endregion
+
+        #region Methods
+
+        /// <summary>
+        /// Puts the values into one of the formats above, each written as a connection string value (quoted
+        /// where it holds a semicolon, an equals sign, a quote or spaces), so that no value ends its keyword
+        /// </summary>
+        internal static string FormatConnectionString(string format, params string[] values)
+        {
+            object[] written = new object[values.Length];
+            for (int i = 0; i < values.Length; i++)
+            {
+                StringBuilder pair = new StringBuilder();
+                DbConnectionStringBuilder.AppendKeyValuePair(pair, "Value", values[i]);
+                written[i] = pair.ToString().Substring("Value=".Length);
+            }
+            return string.Format(format, written);
         }
 
         #endregion
