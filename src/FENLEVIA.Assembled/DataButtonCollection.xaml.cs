@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -749,7 +750,7 @@ namespace FENLEVIA.Assembled
 			}
 			if (penultimateRecord < 0)
 			{
-				penultimateRecord = _buttonCache.Count - 1;
+				penultimateRecord = GetVisibleButtonCount() - 1;
 			}
 			_buttonCache[penultimateRecord].IsLast = true;
 			SetFunctions();
@@ -1094,7 +1095,7 @@ namespace FENLEVIA.Assembled
 				core.IsLast = false;
 			}
 			_buttonCache[_topRecord].IsFirst = true;
-			_buttonCache[_buttonCache.Count - 1].IsLast = true;
+			_buttonCache[Math.Max(GetVisibleButtonCount() - 1, 0)].IsLast = true;
 		}
 		public void DisableConfigureButton()
 		{
@@ -1360,19 +1361,21 @@ namespace FENLEVIA.Assembled
 			{
 				if (_integrityClause != string.Empty)
 				{
-					_whereClause = _whereClause.Replace("WHERE", "AND");
+					_whereClause = new Regex("WHERE").Replace(_whereClause, "AND", 1);
 				}
 				DataFactory dataLayer = new DataFactory(ConnectionStrings.ConnectionString);
 				_recordCount = dataLayer.RetrieveUserTableCount(_qualifiedName, _integrityClause, _whereClause);
 				DataCache = dataLayer.RetrieveUserTable(_qualifiedName, _tableName, _integrityClause,
 														_whereClause, _numberOfRecordsToRetrieve);
+				_currentRecordStartPoint = 0;
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(SetData));
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(SetButtons));
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(SetFunctions));
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(SetRecordBar));
 			}
-			catch
+			catch (Exception exc)
 			{
+				Dispatcher.Invoke(DispatcherPriority.Normal, new Action<Exception>(ReportDataCacheFailure), exc);
 			}
 		}
 		private void GetDataCacheSync()
@@ -1381,7 +1384,7 @@ namespace FENLEVIA.Assembled
 			{
 				if (_integrityClause != string.Empty)
 				{
-					_whereClause = _whereClause.Replace("WHERE", "AND");
+					_whereClause = new Regex("WHERE").Replace(_whereClause, "AND", 1);
 				}
 				DataFactory dataLayer = new DataFactory(ConnectionStrings.ConnectionString);
 				_recordCount = dataLayer.RetrieveUserTableCount(_qualifiedName, _integrityClause, _whereClause);
@@ -1393,8 +1396,9 @@ namespace FENLEVIA.Assembled
 				SetFunctions();
 				SetRecordBar();
 			}
-			catch
+			catch (Exception exc)
 			{
+				ReportDataCacheFailure(exc);
 			}
 		}
 		private void GetDataCacheOverride()
@@ -1411,9 +1415,14 @@ namespace FENLEVIA.Assembled
 				SetFunctions();
 				SetRecordBar();
 			}
-			catch
+			catch (Exception exc)
 			{
+				ReportDataCacheFailure(exc);
 			}
+		}
+		private void ReportDataCacheFailure(Exception exc)
+		{
+			MessageBox.Show("The records of " + _qualifiedName + " could not be read:\r" + exc.Message, _displayName, MessageBoxButton.OK, MessageBoxImage.Hand);
 		}
 		#endregion
 	}

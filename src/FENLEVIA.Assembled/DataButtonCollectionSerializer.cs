@@ -121,7 +121,10 @@ namespace FENLEVIA.Assembled
             this._overRide = (ObjectInfo)info.GetValue("OverRide", typeof(ObjectInfo));
             this._objectInfo = (ObjectInfo)info.GetValue("SyncInformation", typeof(ObjectInfo));
             this._dataCache.Rows.Clear();
-            this._dataCache.Rows.Add(this._activeRow);
+            if (this._isSet)
+            {
+                this._dataCache.Rows.Add(this._activeRow);
+            }
             this._dataCache.AcceptChanges();
             this._isPinned = true;
         }

@@ -3,6 +3,7 @@ namespace FENLEVIA.Assembled
 	using System;
 	using System.Data;
 	using System.Data.SqlClient;
+	using System.Globalization;
 	using System.Windows;
 	using System.Windows.Controls;
 	using System.Windows.Controls.Primitives;
@@ -808,6 +809,14 @@ namespace FENLEVIA.Assembled
 		private static string QuoteIdentifier(string name)
 		{
 			return "[" + (name ?? String.Empty).Replace("]", "]]") + "]";
+		}
+
+		/// <summary>
+		/// A key value as SQL Server reads it whatever the culture: dates in ISO 8601, numbers with a point
+		/// </summary>
+		private static string InvariantText(object value)
+		{
+			return value is DateTime ? ((DateTime)value).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
 		#region Teardown
@@ -1790,6 +1799,7 @@ namespace FENLEVIA.Assembled
 					CalculateLayout(buttonCollection, _tableCollection[i].DataGrid);
 
 					ActiveRecordChanged(buttonCollection);
+					buttonCollection.ActiveRecordChanged -= new DataButtonCollection.ActiveRecordChangedHandler(ActiveRecordChanged);
 					buttonCollection.ActiveRecordChanged += new DataButtonCollection.ActiveRecordChangedHandler(ActiveRecordChanged);
 					
 					break;
@@ -1843,7 +1853,7 @@ namespace FENLEVIA.Assembled
 							int rColumn = int.Parse(parentReferences.Rows[i]["rkey"].ToString());
 
 							Type t = row.Table.Columns[myColumn - 1].DataType;
-							string s = row[myColumn - 1].ToString();
+							string s = InvariantText(row[myColumn - 1]);
 
 							if (rKeyId != int.Parse(parentReferences.Rows[i]["rkeyid"].ToString()))
 							{
@@ -1964,7 +1974,7 @@ namespace FENLEVIA.Assembled
 							int rColumn = int.Parse(childReferences.Rows[i]["rkey"].ToString());
 
 							Type t = row.Table.Columns[rColumn - 1].DataType;
-							string s = row[rColumn - 1].ToString();
+							string s = InvariantText(row[rColumn - 1]);
 
 							if (fKeyId != int.Parse(childReferences.Rows[i]["fkeyid"].ToString()))
 							{
@@ -2054,8 +2064,9 @@ namespace FENLEVIA.Assembled
 				}
 				#endregion
 			}
-			catch
+			catch (Exception exc)
 			{
+				MessageBox.Show("The tables related to " + sender.QualifiedName + " could not be filtered on its active record:\r" + exc.Message, sender.DisplayName, MessageBoxButton.OK, MessageBoxImage.Hand);
 			}
 			Mouse.OverrideCursor = null;
 		}
